@@ -42,7 +42,7 @@ namespace RalbeDor
             _device.ButtonDown += OnButtonDown;
             _device.ButtonUp += OnButtonUp;
             _device.ShortButtonClick += OnShortButtonClick;
-            _device.LongButtonClick += OnLongButtonClick;
+            _device.LongButtonClick += () => new DispatcherContext().BeginInvoke((Action)OnLongButtonClick);
             _device.AutofocusFinished += OnAutofocusFinished;
             _device.OnException += OnException;
             _device.Startup();
