@@ -137,18 +137,18 @@ namespace RalbeDor.Devices
             UsbHid.USB.Classes.Messaging.CommandMessage CmdMsg;
             if (DoActivate)
             {
-                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x0B, new byte[7] { 0x01, 0, 0, 0, 0, 0, 0 });
+                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x0B, new byte[7] { 0x01, 0, 0, 0, 0, 0, 0 });
                 Device.SendMessage(CmdMsg);
-                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x07, new byte[7] { 0x01, 0, 0, 0, 0, 0, 0 });
+                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x07, new byte[7] { 0x01, 0, 0, 0, 0, 0, 0 });
                 Device.SendMessage(CmdMsg);
                 // Set without waiting for the device; a later 0x65 or 0x66 report overwrites it.
                 _isActivated = true;
             }
             else
             {
-                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x0B, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
+                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x0B, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
                 Device.SendMessage(CmdMsg);
-                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x07, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
+                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x07, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
                 Device.SendMessage(CmdMsg);
                 _isActivated = false;
             }
@@ -162,7 +162,7 @@ namespace RalbeDor.Devices
             }
 
             UsbHid.USB.Classes.Messaging.CommandMessage CmdMsg;
-            CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x03, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
+            CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x03, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
             Device.SendMessage(CmdMsg);
         }
 
@@ -179,7 +179,7 @@ namespace RalbeDor.Devices
                 // through OnException.
                 switch (buffer[1])
                 {
-                    case (byte)0x03:
+                    case 0x03:
                     {                        
                         // This blocks the receive thread for 100 ms before AutofocusFinished is
                         // raised.
@@ -188,21 +188,21 @@ namespace RalbeDor.Devices
                     }
                     break;
 
-                    case (byte)0x65:
+                    case 0x65:
                     {
                         _isActivated = true;
                         CameraOn?.Invoke();
                     }
                     break;
 
-                    case (byte)0x66:
+                    case 0x66:
                     {
                         _isActivated = false;
                         CameraOff?.Invoke();
                     }
                     break;
 
-                    case (byte)0x67:
+                    case 0x67:
                     {
                         _buttonState = ButtonStates.pressed;
                         // Starting the timer on each press measures the hold from this press; the
@@ -213,7 +213,7 @@ namespace RalbeDor.Devices
                     }
                     break;
 
-                    case (byte)0x68:
+                    case 0x68:
                     {
                         _buttonState = ButtonStates.unpressed;
                         _longButtonClickTimer.Stop();
@@ -240,7 +240,7 @@ namespace RalbeDor.Devices
             _isActivated = false;
 
             UsbHid.USB.Classes.Messaging.CommandMessage CmdMsg;
-            CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x0D, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
+            CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x0D, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
             Device.SendMessage(CmdMsg);
         }
 
@@ -253,11 +253,11 @@ namespace RalbeDor.Devices
             {
                 //--- Lights On ---
                 UsbHid.USB.Classes.Messaging.CommandMessage CmdMsg;
-                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x07, new byte[7] { 0x01, 0, 0, 0, 0, 0, 0 });
+                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x07, new byte[7] { 0x01, 0, 0, 0, 0, 0, 0 });
                 Device.SendMessage(CmdMsg);
                 System.Threading.Thread.Sleep(300);
                 //--- Lights off ---
-                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage((byte)0x07, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
+                CmdMsg = new UsbHid.USB.Classes.Messaging.CommandMessage(0x07, new byte[7] { 0x00, 0, 0, 0, 0, 0, 0 });
                 Device.SendMessage(CmdMsg);
                 System.Threading.Thread.Sleep(300);
             }
