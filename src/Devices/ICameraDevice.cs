@@ -8,8 +8,8 @@ namespace RalbeDor.Devices
     public delegate void DeviceException(string message, System.Exception ex);
 
     /// <summary>
-    /// Lists the events a camera device raises; OnError is declared but never raised by the shown
-    /// device.
+    /// Lists the events a camera device raises; OnError is declared but never raised by
+    /// SirocamUAFPlus.
     /// </summary>
     interface ICameraDevice
     {
